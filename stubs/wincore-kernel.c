@@ -11,7 +11,7 @@
 #include <time.h>
 
 static int connected;
-static time_t connected_at;
+static struct timespec connected_at;
 static char **events;
 static size_t event_count;
 
@@ -54,7 +54,9 @@ static char *error(const char *code, const char *message)
 
 static long long uptime(void)
 {
-    return (long long)(time(NULL) - connected_at);
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    return (long long)(now.tv_sec - connected_at.tv_sec) - (now.tv_nsec < connected_at.tv_nsec);
 }
 
 static void queue(const char *type, const char *data, size_t length)
@@ -95,7 +97,7 @@ char *wincore_connect(const char *config)
     if (connected)
         return error("ALREADY_CONNECTED", "already connected");
     connected = 1;
-    connected_at = time(NULL);
+    clock_gettime(CLOCK_MONOTONIC, &connected_at);
     queue("connected", start, length);
     return format("{\"success\":true}");
 }
