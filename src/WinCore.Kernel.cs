@@ -83,7 +83,7 @@ public sealed class WinCoreKernel : IDisposable
             {
                 Success = true,
                 Status = data.GetProperty("status").GetString()!,
-                Uptime = data.TryGetProperty("uptime", out var u) ? u.GetInt64() : (long?)null,
+                Uptime = data.TryGetProperty("uptime", out var u) ? u.GetInt64() : null,
             };
         }
         catch (Exception ex)
