@@ -65,8 +65,7 @@ public sealed class WinCoreKernel : IDisposable
     {
         // The native call and string copy sit outside the try, so a failure to load the library or
         // find the entry point propagates instead of becoming PARSE_ERROR.
-        var jsonPtr = NativeMethods.wincore_status();
-        var json = MarshalPtrToString(jsonPtr);
+        var json = MarshalPtrToString(NativeMethods.wincore_status());
         try
         {
             using var doc = JsonDocument.Parse(json);
@@ -104,8 +103,7 @@ public sealed class WinCoreKernel : IDisposable
             var cfgPtr = Marshal.StringToHGlobalAnsi(jsonConfig);
             try
             {
-                var resPtr = NativeMethods.wincore_connect(cfgPtr);
-                return ParseResult(resPtr);
+                return ParseResult(NativeMethods.wincore_connect(cfgPtr));
             }
             finally
             {
@@ -130,8 +128,7 @@ public sealed class WinCoreKernel : IDisposable
     /// </summary>
     public KernelEventsResult Events()
     {
-        var jsonPtr = NativeMethods.wincore_events();
-        var json = MarshalPtrToString(jsonPtr);
+        var json = MarshalPtrToString(NativeMethods.wincore_events());
         try
         {
             using var doc = JsonDocument.Parse(json);
